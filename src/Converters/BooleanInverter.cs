@@ -1,0 +1,21 @@
+using System;
+using System.Windows.Data;
+using System.Globalization;
+
+namespace RestorePhotoLibrary.Converters
+{
+    class BooleanInverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value == null || value as System.Nullable<Boolean> == null) return false;
+            return !((Boolean)value);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value == null || value as System.Nullable<Boolean> == null) return false;
+            return !((Boolean)value);
+        }
+    }
+}
