@@ -1,0 +1,10 @@
+namespace RestorePhotoLibrary.ViewModel
+{
+  public enum CropShape
+  {
+    Unidentified,
+    Round,
+    RoundedSquare,
+    Square
+  }
+}

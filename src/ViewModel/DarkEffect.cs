@@ -1,0 +1,9 @@
+namespace RestorePhotoLibrary.ViewModel
+{
+  public enum DarkEffect
+  {
+    Low,
+    Middle,
+    High
+  }
+}
