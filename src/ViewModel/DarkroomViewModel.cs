@@ -822,7 +822,7 @@ namespace RestorePhotoLibrary.ViewModel
           new StampTool(),
         };
 
-        Set(tools);
+        Set(tools, nameof(FlawFixTools));
       }
     }
 
@@ -962,7 +962,7 @@ namespace RestorePhotoLibrary.ViewModel
     {
       ActiveFlawFixTool?.Deactivate();
 
-      Set((List<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase>)null);
+      Set((List<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase>)null, nameof(FlawFixTools));
       ActiveFlawFixTool = null;
       LastUsedFlawFixTool = null;
       FlawFixToolBrushSize = DefaultBrushSize;
