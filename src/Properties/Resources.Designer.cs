@@ -89,6 +89,12 @@ namespace RestorePhotoLibrary.Properties {
             }
         }
         
+        public static string DustAndScratchToolText {
+            get {
+                return ResourceManager.GetString("DustAndScratchToolText", resourceCulture);
+            }
+        }
+        
         public static string EnhanceButtonTooltip {
             get {
                 return ResourceManager.GetString("EnhanceButtonTooltip", resourceCulture);
@@ -179,9 +185,21 @@ namespace RestorePhotoLibrary.Properties {
             }
         }
         
+        public static string ShinyFaceToolText {
+            get {
+                return ResourceManager.GetString("ShinyFaceToolText", resourceCulture);
+            }
+        }
+        
         public static string SpacingText {
             get {
                 return ResourceManager.GetString("SpacingText", resourceCulture);
+            }
+        }
+        
+        public static string StampToolText {
+            get {
+                return ResourceManager.GetString("StampToolText", resourceCulture);
             }
         }
         

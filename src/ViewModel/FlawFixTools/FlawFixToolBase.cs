@@ -264,11 +264,13 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
         protected virtual void OnActivated()
         {
+            this.IsActive = true;
             this.RaisePropertyChanged("IsActive");
         }
 
         protected virtual void OnDeactivated()
         {
+            this.IsActive = false;
             this.RaisePropertyChanged("IsActive");
         }
         protected virtual Cursor GetCursor()
