@@ -6,18 +6,9 @@ using System.Windows.Media.Imaging;
 
 namespace RestorePhotoLibrary.ViewModel
 {
-  public class EffectUndoData : IUndoData
+  public abstract class ValuesUndoData : IUndoData
   {
-    private double[] values;
-
-    public EffectUndoData()
-    {
-    }
-
-    public EffectUndoData(IPhotoEffectProperties properties)
-    {
-      values = new[] { properties.Brightness, properties.Contrast, properties.Saturation, properties.Sharpness };
-    }
+    protected double[] values;
 
     public byte[] Box()
     {
@@ -32,7 +23,21 @@ namespace RestorePhotoLibrary.ViewModel
       Buffer.BlockCopy(data, offset, values, 0, length);
     }
 
-    public void ApplyUndo(IUndoTarget target)
+    public abstract void ApplyUndo(IUndoTarget target);
+  }
+
+  public class EffectUndoData : ValuesUndoData
+  {
+    public EffectUndoData()
+    {
+    }
+
+    public EffectUndoData(IPhotoEffectProperties properties)
+    {
+      values = new[] { properties.Brightness, properties.Contrast, properties.Saturation, properties.Sharpness };
+    }
+
+    public override void ApplyUndo(IUndoTarget target)
     {
       var properties = target.EffectProperties;
       using (properties.LockUndo())
@@ -108,10 +113,8 @@ namespace RestorePhotoLibrary.ViewModel
     }
   }
 
-  public class CropUndoData : IUndoData
+  public class CropUndoData : ValuesUndoData
   {
-    private double[] values;
-
     public CropUndoData()
     {
     }
@@ -123,20 +126,7 @@ namespace RestorePhotoLibrary.ViewModel
         : new[] { applied.Left, applied.Top, applied.Width, applied.Height, applied.Angle, (double)shape };
     }
 
-    public byte[] Box()
-    {
-      var data = new byte[values.Length * sizeof(double)];
-      Buffer.BlockCopy(values, 0, data, 0, data.Length);
-      return data;
-    }
-
-    public void Unbox(byte[] data, int offset, int length)
-    {
-      values = new double[length / sizeof(double)];
-      Buffer.BlockCopy(data, offset, values, 0, length);
-    }
-
-    public void ApplyUndo(IUndoTarget target)
+    public override void ApplyUndo(IUndoTarget target)
     {
       var shape = (CropShape)values[5];
       if (shape == CropShape.Unidentified)
