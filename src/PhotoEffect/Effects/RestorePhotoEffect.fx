@@ -60,7 +60,7 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 // mad r6.xyz, r6, c1.x, c6.x
 // add r6.xyz, r6, c0.x
 // dp3 r1.x, r6, c7
-// lrp_sat r6.xyz, c4.x, r6, r1.x
-// mul r6.xyz, r6, r6.w
+// lrp_sat r2.xyz, c4.x, r6, r1.x
+// mul r6.xyz, r2, r6.w
 // mov oC0, r6
 // ps2asm end

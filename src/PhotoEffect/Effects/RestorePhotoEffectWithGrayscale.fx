@@ -62,8 +62,8 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 // mad r6.xyz, r6, c1.x, c6.x
 // add r6.xyz, r6, c0.x
 // dp3 r1.x, r6, c7
-// lrp r6.xyz, c4.x, r6, r1.x
-// lrp_sat r6.xyz, c5.x, r1.x, r6
-// mul r6.xyz, r6, r6.w
+// lrp r2.xyz, c4.x, r6, r1.x
+// lrp_sat r3.xyz, c5.x, r1.x, r2
+// mul r6.xyz, r3, r6.w
 // mov oC0, r6
 // ps2asm end
