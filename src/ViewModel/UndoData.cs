@@ -107,9 +107,8 @@ namespace RestorePhotoLibrary.ViewModel
 
     public override void ApplyUndo(IUndoTarget target)
     {
-      var bitmap = new WriteableBitmap(rect.Width, rect.Height, 96, 96, PixelFormats.Bgra32, null);
-      bitmap.WritePixels(rect, pixels, rect.Width * 4, 0);
-      target.Bitmap = bitmap;
+      target.Bitmap = new WriteableBitmap(rect.Width, rect.Height, 96, 96, PixelFormats.Bgra32, null);
+      base.ApplyUndo(target);
     }
   }
 
