@@ -18,6 +18,10 @@ namespace RestorePhotoLibrary.ViewModel
             {
                 return (WriteableBitmap)bitmap;
             }
+            if (bitmap.Format != PixelFormats.Bgra32)
+            {
+                bitmap = new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0.0);
+            }
             var stride = bitmap.PixelWidth * ((bitmap.Format.BitsPerPixel + 7) / 8);
             var inputData = new byte[stride * bitmap.PixelHeight];
             bitmap.CopyPixels(inputData, stride, 0);

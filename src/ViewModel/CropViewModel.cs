@@ -138,7 +138,7 @@ namespace RestorePhotoLibrary.ViewModel
       CurrentShape = shape;
       if (_appliedSelection != null)
       {
-        Selection.ApplySelection(_appliedSelection.Left, _appliedSelection.Top, _appliedSelection.Width, _appliedSelection.Height, _appliedSelection.Angle);
+        Selection?.ApplySelection(_appliedSelection.Left, _appliedSelection.Top, _appliedSelection.Width, _appliedSelection.Height, _appliedSelection.Angle);
       }
       CanSetMask = Selection != null ? EvalueateCanSetMask(Selection.GetGeometry()): false;
     }

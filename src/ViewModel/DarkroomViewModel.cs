@@ -498,8 +498,9 @@ namespace RestorePhotoLibrary.ViewModel
 
         RevertToOriginalCommand.RaiseCanExecuteChanged();
       }
-      catch (Exception)
+      catch (Exception x)
       {
+        MessageBox.Show(x.Message);
       }
     }
 
@@ -555,12 +556,12 @@ namespace RestorePhotoLibrary.ViewModel
           return;
         }
 
-        this.IsOpened = false;
-
         if (Cropping.HasShapeTool && Cropping.CanSetMask && IsCropToolExpanded)
         {
           this.MaskExecute();
         }
+
+        this.IsOpened = false;
 
         if (!UndoManager.HasAny)
         {
@@ -579,8 +580,9 @@ namespace RestorePhotoLibrary.ViewModel
       {
         MessageBox.Show(x.Message);
       }
-      catch (Exception)
+      catch (Exception x)
       {
+        MessageBox.Show(x.Message);
       }
 
       this.BitmapClipGeometry = null;

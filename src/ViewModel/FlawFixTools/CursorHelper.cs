@@ -69,7 +69,10 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
             System.Reflection.AssemblyName assemblyName = typeof(CursorHelper).Assembly.GetName();
             Uri uri = new Uri("pack://application:,,,/" + assemblyName.Name + ";component/" + resourceName, UriKind.Absolute);
             System.Windows.Resources.StreamResourceInfo streamResourceInfo = System.Windows.Application.GetResourceStream(uri);
-            return new Cursor(streamResourceInfo.Stream);
+            using(var stream = streamResourceInfo.Stream)
+            {
+                return new Cursor(stream);
+            }
         }
     }
 }

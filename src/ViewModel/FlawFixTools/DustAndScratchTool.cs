@@ -168,7 +168,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                             int x2 = x + col;
                             if(x2 < 0 || x2 >= width)
                             {
-                                x2 = (x + width) % width;
+                                x2 = (x2 + width) % width;
                             }
                             var rgb2 = inPixels[ioffset + x2];
                             int pa = (rgb2 >> 24) & 0xff;

@@ -355,6 +355,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                     var path = new System.Drawing.Drawing2D.GraphicsPath();
                     path.AddEllipse(0, 0, this.BrushSize, this.BrushSize);
 
+                    using(path)
                     using(var pathBrush = new System.Drawing.Drawing2D.PathGradientBrush(path))
                     {
                         var color = System.Drawing.Color.FromArgb((int)(255 * BrushOpacity), 0, 0, 0);

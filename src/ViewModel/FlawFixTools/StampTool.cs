@@ -196,7 +196,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
                     if(maskValue > 0)
                     {
-                        int sourceColor = this.copiedImage[(targetRect.Y + y + yOffest) * bitmapWidth + (targetRect.X + x + xOffest)];
+                        int sourceColor = this.copiedImage[(targetRect.Y + y) * bitmapWidth + (targetRect.X + x)];
 
                         int* targetColor = (int*)original + (y * targetRect.Width) + x;
 
