@@ -42,7 +42,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
             }
         }
 
-        public bool IsSourсeDefined
+        public bool IsSourceDefined
         {
             get
             {
@@ -73,7 +73,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                 {
                     this.IsInDefineState = false;
                 }
-                RaisePropertyChanged(nameof(IsSourсeDefined));
+                RaisePropertyChanged(nameof(IsSourceDefined));
             }
             else if(CapturedPoint.HasValue)
             {
@@ -84,9 +84,9 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
                 this.IsInDefineState = false;
 
-                this.copiedImageLength = this.BitmapSize.Width * this.BitmapSize.Height * 4;
+                this.copiedImageLength = this.BitmapSize.Width * this.BitmapSize.Height * BytesPerPixel;
                 this.copiedImage = (int*)Marshal.AllocHGlobal(this.copiedImageLength);
-                this.Bitmap.CopyPixels(new Int32Rect(0, 0, this.BitmapSize.Width, this.BitmapSize.Height), (System.IntPtr)this.copiedImage, this.copiedImageLength, this.BitmapSize.Width * 4);
+                this.Bitmap.CopyPixels(new Int32Rect(0, 0, this.BitmapSize.Width, this.BitmapSize.Height), (System.IntPtr)this.copiedImage, this.copiedImageLength, this.BitmapSize.Width * BytesPerPixel);
 
                 this.Stamp(point);
             }
@@ -113,7 +113,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
         protected override void OnKeyInput(Key key, KeyStates state)
         {
-            if(this.IsInDefineState & !this.IsSourсeDefined)
+            if(this.IsInDefineState & !this.IsSourceDefined)
             {
                 return;
             }
@@ -123,13 +123,13 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
         protected override void OnActivated()
         {
-            if(!this.IsSourсeDefined)
+            if(!this.IsSourceDefined)
             {
                 this.IsInDefineState = true;
             }
 
             this.BrushHardness = 0.99f;
-            this.RaisePropertyChanged("IsSourсeDefined");
+            this.RaisePropertyChanged("IsSourceDefined");
 
             base.OnActivated();
         }
@@ -164,12 +164,12 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
             this.UndoAction.PushFrame(new DrawingUndoData(targetRect, original, arraySizeInBytes));
 
-            int xOffest = targetRect.Width < sourceRect.Width && targetRect.X == 0 ? sourceRect.Width - targetRect.Width : 0;
-            int yOffest = targetRect.Height < sourceRect.Height && targetRect.Y == 0 ? sourceRect.Height - targetRect.Height : 0;
+            int xOffset = targetRect.Width < sourceRect.Width && targetRect.X == 0 ? sourceRect.Width - targetRect.Width : 0;
+            int yOffset = targetRect.Height < sourceRect.Height && targetRect.Y == 0 ? sourceRect.Height - targetRect.Height : 0;
 
             for(int x = 0; x < targetRect.Width; x++)
             {
-                int sourceX = x + sourceRect.X + xOffest;
+                int sourceX = x + sourceRect.X + xOffset;
                 if(sourceX < 0)
                 {
                     continue;
@@ -181,7 +181,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
                 for(int y = 0; y < targetRect.Height; y++)
                 {
-                    int sourceY = y + sourceRect.Y + yOffest;
+                    int sourceY = y + sourceRect.Y + yOffset;
                     if(sourceY < 0)
                     {
                         continue;
@@ -191,17 +191,17 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                         break;
                     }
 
-                    int maskIndex = ((y + yOffest) * BrushSize * 4) + ((x + xOffest) * 4) + 3;
+                    int maskIndex = ((y + yOffset) * BrushSize * BytesPerPixel) + ((x + xOffset) * BytesPerPixel) + 3;
                     byte maskValue = BrushMask[maskIndex];
 
                     if(maskValue > 0)
                     {
-                        int sourceColor = this.copiedImage[(targetRect.Y + y) * bitmapWidth + (targetRect.X + x)];
+                        int originalColor = this.copiedImage[(targetRect.Y + y) * bitmapWidth + (targetRect.X + x)];
 
                         int* targetColor = (int*)original + (y * targetRect.Width) + x;
 
-                        int backgroundColor = this.copiedImage[(sourceY * bitmapWidth) + sourceX];
-                        int resultColor = this.AlphaBlend(sourceColor, backgroundColor);
+                        int sourceColor = this.copiedImage[(sourceY * bitmapWidth) + sourceX];
+                        int resultColor = this.AlphaBlend(originalColor, sourceColor);
                         byte* rgbaResult = (byte*)&resultColor;
                         rgbaResult[3] = (byte)(rgbaResult[3] * maskValue / 255);
 
