@@ -19,14 +19,14 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
             public unsafe GaussianKernel(float radius)
             {
-                int halfRange = (int)Math.Ceiling((double)radius);
+                int halfRange = (int)Math.Ceiling(radius);
                 var kernelWidth = Width = (halfRange * 2) + 1;
                 data = (float*)Marshal.AllocHGlobal(kernelWidth * sizeof(float));
 
                 float sigma = radius / 3.0f;
                 float twoSigmaSquare = 2.0f * sigma * sigma;
                 float sigmaRoot = (float)Math.Sqrt(2 * Math.PI * sigma);
-                float distance = 0.0f;
+                float weightSum = 0.0f;
                 float radiusSquare = radius * radius;
 
                 for(int i = -halfRange, index = 0; i <= halfRange; i++, index++)
@@ -40,12 +40,12 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                     {
                         data[index] = (float)Math.Exp(-(distanceSquare) / twoSigmaSquare) / sigmaRoot;
                     }
-                    distance += data[index];
+                    weightSum += data[index];
                 }
 
                 for(int i = 0; i < kernelWidth; i++)
                 {
-                    data[i] /= distance;
+                    data[i] /= weightSum;
                 }
             }
 
@@ -118,7 +118,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                 Marshal.FreeHGlobal((System.IntPtr)intBuffer);
             }
 
-            //Combine blured bitmap and original bitmap with mask
+            //Combine blurred bitmap and original bitmap with mask
             int ky = !((int)point.Y - BrushSize / 2 < 0) ? 0 : (int)point.Y - BrushSize / 2;
             int kx = !((int)point.X - BrushSize / 2 < 0) ? 0 : (int)point.X - BrushSize / 2;
 
@@ -128,14 +128,14 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
             for(int y = 0; y < targetRect.Height; y++)
             {
                 int rm = y * targetRect.Width;
-                int yr = (y - ky) * BrushSize * 4 + 3;
+                int yr = (y - ky) * BrushSize * BytesPerPixel + 3;
                 for(int x = 0; x < targetRect.Width; x++)
                 {
                     int index = (rm + x);
                     int blurredColor = area[index];
-                    byte maskAlpha = this.BrushMask[yr + (x - kx) * 4];
-                    byte* oned = (byte*)(&blurredColor) + 3;
-                    *oned = (byte)(*oned * maskAlpha / 255);
+                    byte maskAlpha = this.BrushMask[yr + (x - kx) * BytesPerPixel];
+                    byte* blurredAlpha = (byte*)(&blurredColor) + 3;
+                    *blurredAlpha = (byte)(*blurredAlpha * maskAlpha / 255);
                     area[index] = this.AlphaBlend(original[rm + x], blurredColor);
                 }
             }

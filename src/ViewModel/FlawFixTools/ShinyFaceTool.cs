@@ -54,7 +54,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                 {
                     for(int x = 0; x < targetRect.Width; x++)
                     {
-                        int maskIndex = BrushSize * 4 * (y - ky) + (x - kx) * 4;
+                        int maskIndex = BrushSize * BytesPerPixel * (y - ky) + (x - kx) * BytesPerPixel;
                         int index = targetStrideInBytes * y + x * BytesPerPixel;
                         if(BrushMask[maskIndex + 3] != 0 && original[index + 3] != 0)
                         {
@@ -72,11 +72,11 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                     return;
                 }
 
-                byte aR = (byte)(r / count);
-                byte aG = (byte)(g / count);
-                byte aB = (byte)(b / count);
+                byte averageR = (byte)(r / count);
+                byte averageG = (byte)(g / count);
+                byte averageB = (byte)(b / count);
 
-                limit = (aR + aG + aB) / 3;
+                limit = (averageR + averageG + averageB) / 3;
                 float brightenAmount = 1.0f;
 
                 //Изменяем пиксели
@@ -85,7 +85,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                     for(int x = 0; x < targetRect.Width; x++)
                     {
                         int index = targetStrideInBytes * y + x * BytesPerPixel;
-                        int maskIndex = BrushSize * 4 * (y - ky) + (x - kx) * 4;
+                        int maskIndex = BrushSize * BytesPerPixel * (y - ky) + (x - kx) * BytesPerPixel;
                         if(BrushMask[maskIndex + 3] != 0)
                         {
                             byte originalR = original[index + 2];
@@ -94,9 +94,9 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                             if((originalR + originalG + originalB) / 3f > limit)
                             {
                                 int originalColor = (byte.MaxValue << 24) | (originalR << 16) | (originalG << 8) | originalB;
-                                byte integratedR = (byte)(originalR - (originalR - aR) * brightenAmount);
-                                byte integratedG = (byte)(originalG - (originalG - aG) * brightenAmount);
-                                byte integratedB = (byte)(originalB - (originalB - aB) * brightenAmount);
+                                byte integratedR = (byte)(originalR - (originalR - averageR) * brightenAmount);
+                                byte integratedG = (byte)(originalG - (originalG - averageG) * brightenAmount);
+                                byte integratedB = (byte)(originalB - (originalB - averageB) * brightenAmount);
                                 int grayColor = (BrushMask[maskIndex + 3] << 24) | (integratedR << 16) | (integratedG << 8) | integratedB;
                                 int newColor = AlphaBlend(originalColor, grayColor);
                                 original[index + 2] = (byte) ((newColor >> 16) & 255);
