@@ -59,10 +59,10 @@ namespace RestorePhotoLibrary.Controls
         #region Private Methods
         void SetCursor(Slider slider)
         {
-            var currentCusror = RoundCursor;
+            var currentCursor = RoundCursor;
             Task.Run(() =>
             {
-                currentCusror?.Dispose();
+                currentCursor?.Dispose();
             });
             
             slider.Cursor = RoundCursor = CursorHelper.CreateCircleCursor(this.ViewModel.FlawFixToolBrushSize);

@@ -17,13 +17,13 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
             25, 31, 58, 64, 89, 96, 128, 160, 188, 256, 320
         };
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "DestroyIcon", CharSet = CharSet.Auto)]
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon", CharSet = CharSet.Auto)]
         private static extern bool DestroyIcon(IntPtr handle);
 
-        public static Cursor CreateCircleCursor(int diammeter)
+        public static Cursor CreateCircleCursor(int diameter)
         {
-            int cursorSize = CursorSizes.FirstOrDefault(i => i > diammeter);
-            if(cursorSize == 0 || diammeter > CursorSizes.Last())
+            int cursorSize = CursorSizes.FirstOrDefault(i => i > diameter);
+            if(cursorSize == 0 || diameter > CursorSizes.Last())
             {
                 return null;
             }
@@ -36,7 +36,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 					{
 						using(var pen = new System.Drawing.Pen(brush))
 						{
-							graphics.DrawEllipse(pen, 0, 0, diammeter, diammeter);
+							graphics.DrawEllipse(pen, 0, 0, diameter, diameter);
 						}
 					}
 				}
@@ -49,9 +49,9 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                         memoryStream.Seek(2, SeekOrigin.Begin);
                         memoryStream.WriteByte(2);
                         memoryStream.Seek(10, SeekOrigin.Begin);
-                        memoryStream.WriteByte((byte)((diammeter + 1) / 2));
+                        memoryStream.WriteByte((byte)((diameter + 1) / 2));
                         memoryStream.Seek(12, SeekOrigin.Begin);
-                        memoryStream.WriteByte((byte)((diammeter + 1) / 2));
+                        memoryStream.WriteByte((byte)((diameter + 1) / 2));
                         memoryStream.Seek(0, SeekOrigin.Begin);
                         return new Cursor(memoryStream);
                     }

@@ -25,7 +25,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
         private byte[] _brushMask;
         #endregion
 
-        #region Abstact methods
+        #region Abstract methods
         protected abstract void OnCapture(Point point);
         protected abstract void OnDraw(Point point);
         protected abstract void OnRelease(Point point);
@@ -302,12 +302,12 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
             int backgroundGreen = (backgroundColor >> 8) & 255;
             int backgroundBlue = backgroundColor & 255;
 
-            int backgroundMultiplyer = 255 - foregroundAlpha + 1;
+            int backgroundMultiplier = 255 - foregroundAlpha + 1;
 
             return (Math.Max(foregroundAlpha, backgroundAlpha) << 24) |
-                ((int)(foregroundRed * foregroundAlpha + backgroundMultiplyer * backgroundRed >> 8) & 255) << 16 |
-                ((int)(foregroundGreen * foregroundAlpha + backgroundMultiplyer * backgroundGreen >> 8) & 255) << 8 |
-                ((int)(foregroundBlue * foregroundAlpha + backgroundMultiplyer * backgroundBlue) >> 8) & 255;
+                ((foregroundRed * foregroundAlpha + backgroundMultiplier * backgroundRed >> 8) & 255) << 16 |
+                ((foregroundGreen * foregroundAlpha + backgroundMultiplier * backgroundGreen >> 8) & 255) << 8 |
+                ((foregroundBlue * foregroundAlpha + backgroundMultiplier * backgroundBlue) >> 8) & 255;
         }
 
 
@@ -378,7 +378,7 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
                     
                     var arraySize = bitmapData.Stride * mask.Height;
                     byte[] data = new byte[arraySize];
-                    System.Runtime.InteropServices.Marshal.Copy(bitmapData.Scan0, data, 0, arraySize);
+                    Marshal.Copy(bitmapData.Scan0, data, 0, arraySize);
 
                     return data;
                 }
@@ -408,8 +408,6 @@ namespace RestorePhotoLibrary.ViewModel.FlawFixTools
 
         protected unsafe void CopyPixels(Int32Rect rect, void* target, void* source)
         {
-            var stride = this.Bitmap.BackBufferStride;
-            var height = rect.Width;
             int* pTarget = (int*)target;
             int* pSource = (int*)source;
             for(int x = 0; x < rect.Width; x++)
