@@ -41,10 +41,10 @@ namespace RestorePhotoLibrary.ViewModel
         public static BitmapSource ToBitmapSource(this System.Drawing.Bitmap source)
         {
             BitmapSource result = null;
-            IntPtr ip = source.GetHbitmap();
+            IntPtr hBitmap = source.GetHbitmap();
             try
             {
-                result = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(ip, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                result = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             }
             catch (Win32Exception)
             {
@@ -52,7 +52,7 @@ namespace RestorePhotoLibrary.ViewModel
             }
             finally
             {
-                NativeMethods.DeleteObject(ip);
+                NativeMethods.DeleteObject(hBitmap);
             }
             return result;
         }

@@ -49,7 +49,7 @@ namespace RestorePhotoLibrary.ViewModel
 
     private void Selection_SelectionChanged(object sender, EventArgs e)
     {
-      CanSetMask = EvalueateCanSetMask(Selection.GetGeometry());
+      CanSetMask = EvaluateCanSetMask(Selection.GetGeometry());
     }
 
     public Geometry MaskGeometry
@@ -140,11 +140,11 @@ namespace RestorePhotoLibrary.ViewModel
       {
         Selection?.ApplySelection(_appliedSelection.Left, _appliedSelection.Top, _appliedSelection.Width, _appliedSelection.Height, _appliedSelection.Angle);
       }
-      CanSetMask = Selection != null ? EvalueateCanSetMask(Selection.GetGeometry()): false;
+      CanSetMask = Selection != null ? EvaluateCanSetMask(Selection.GetGeometry()): false;
     }
 
 
-    private bool EvalueateCanSetMask(Geometry cropGeometry)
+    private bool EvaluateCanSetMask(Geometry cropGeometry)
     {
       if (cropGeometry == null)
         return false;
@@ -157,10 +157,10 @@ namespace RestorePhotoLibrary.ViewModel
 
       cg.Geometry1 = new RectangleGeometry(RealBitmapSize);
       cg.Geometry2 = cropGeometry;
-      var square = Math.Round(cg.GetArea());
-      return square > 0 // Check on complete irrelevant
+      var area = Math.Round(cg.GetArea());
+      return area > 0 // Check on complete irrelevant
 
-        && square < RealBitmapSize.Height * RealBitmapSize.Width; // check on mask by complete rect
+        && area < RealBitmapSize.Height * RealBitmapSize.Width; // check on mask by complete rect
     }
 
     public IUndoAction GetUndoState()

@@ -153,15 +153,15 @@ namespace RestorePhotoLibrary.ViewModel
 
     public UndoManager UndoManager { get; private set; }
 
-    public List<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase> FlawFixTools => Get<List<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase>>();
+    public List<FlawFixToolBase> FlawFixTools => Get<List<FlawFixToolBase>>();
 
-    private RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase LastUsedFlawFixTool { get; set; }
+    private FlawFixToolBase LastUsedFlawFixTool { get; set; }
 
     public PhotoEffectViewModel EffectProperties { get; } = new PhotoEffectViewModel();
 
     public const double kDefaultScaleFactor = 1;
-    private double _actualScaleFactor = 1.0;
-    private double _scaleFactor = 1.0;
+    private double _actualScaleFactor = kDefaultScaleFactor;
+    private double _scaleFactor = kDefaultScaleFactor;
     private Geometry _bitmapClipGeometry;
 
     public DarkRoomViewModel(IDarkRoomParent callback)
@@ -172,7 +172,7 @@ namespace RestorePhotoLibrary.ViewModel
       this.UndoManager = new UndoManager(this);
       this.UndoManager.NewAction += this.UndoManager_NewAction;
 
-      EffectProperties.ActionExecuted += this._restorePhotoEffect_ActionExecuted;
+      EffectProperties.ActionExecuted += this.EffectProperties_ActionExecuted;
 
       InitFlawFixTools();
     }
@@ -298,7 +298,7 @@ namespace RestorePhotoLibrary.ViewModel
       return this._parent.AlbumWalkTapFilePool[this._media];
     }
 
-    private void _restorePhotoEffect_ActionExecuted(object sender, IUndoAction<EffectUndoData> e)
+    private void EffectProperties_ActionExecuted(object sender, IUndoAction<EffectUndoData> e)
     {
       this.UndoManager.Push(e);
     }
@@ -323,7 +323,7 @@ namespace RestorePhotoLibrary.ViewModel
         {
           ActiveFlawFixTool?.Activate(Bitmap);
 
-          EffectProperties.InputSize = new Size((double)value.PixelWidth, (double)value.PixelHeight);
+          EffectProperties.InputSize = new Size(value.PixelWidth, value.PixelHeight);
         }
         Cropping.TargetBitmap = value;
       }
@@ -345,7 +345,7 @@ namespace RestorePhotoLibrary.ViewModel
       this._media = m;
       EffectProperties.ResetDefault();
 
-      this.ScaleFactor = 1.0;
+      this.ScaleFactor = kDefaultScaleFactor;
 
       if (this.IsTapDocument)
       {
@@ -749,9 +749,9 @@ namespace RestorePhotoLibrary.ViewModel
       set => Set(value);
     }
 
-    public RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase ActiveFlawFixTool
+    public FlawFixToolBase ActiveFlawFixTool
     {
-      get => Get<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase>();
+      get => Get<FlawFixToolBase>();
       private set
       {
         this.Set(value);
@@ -762,12 +762,12 @@ namespace RestorePhotoLibrary.ViewModel
     {
       get
       {
-        return this.Get<RelayCommand<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase>>()
-               ?? this.CreateCommand<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase>(ActivateFlawFixToolCommandExecute);
+        return this.Get<RelayCommand<FlawFixToolBase>>()
+               ?? this.CreateCommand<FlawFixToolBase>(ActivateFlawFixToolCommandExecute);
       }
     }
 
-    private void ActivateFlawFixToolCommandExecute(RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase tool)
+    private void ActivateFlawFixToolCommandExecute(FlawFixToolBase tool)
     {
       if (this.ActiveFlawFixTool != tool)
       {
@@ -817,7 +817,7 @@ namespace RestorePhotoLibrary.ViewModel
     {
       if (FlawFixTools == null)
       {
-        var tools = new List<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase>
+        var tools = new List<FlawFixToolBase>
         {
           new DustAndScratchTool(),
           new ShinyFaceTool(),
@@ -869,7 +869,7 @@ namespace RestorePhotoLibrary.ViewModel
         Set(value);
         if (!value)
         {
-          ScaleFactor = 1.0;
+          ScaleFactor = kDefaultScaleFactor;
         }
       }
     }
@@ -878,16 +878,15 @@ namespace RestorePhotoLibrary.ViewModel
     {
       bool containsAlpha = FTM.Shared.Controls.ImageProcessing.ImageUtils.HasAlphaChanel(!IsTapDocument ? _media.Filename : GetTapFile().ImageFilePath);
 
-      var widebitmap = Bitmap;
       var rectangle = new Rectangle
       {
-        Fill = new ImageBrush(widebitmap),
+        Fill = new ImageBrush(Bitmap),
         Effect = this.EffectProperties.PhotoEffect,
         Clip = _bitmapClipGeometry,
         Margin = GetCropMargin()
       };
 
-      Rect maskOffset = _bitmapClipGeometry != null ? _bitmapClipGeometry.Bounds : new Rect(new Size(widebitmap.PixelWidth, widebitmap.PixelHeight));
+      Rect maskOffset = _bitmapClipGeometry != null ? _bitmapClipGeometry.Bounds : new Rect(new Size(Bitmap.PixelWidth, Bitmap.PixelHeight));
       double maskRight = Math.Min(Bitmap.PixelWidth, maskOffset.Right);
       double maskBottom = Math.Min(Bitmap.PixelHeight, maskOffset.Bottom);
       maskOffset.X = Math.Max(0, maskOffset.X);
@@ -964,7 +963,7 @@ namespace RestorePhotoLibrary.ViewModel
     {
       ActiveFlawFixTool?.Deactivate();
 
-      Set((List<RestorePhotoLibrary.ViewModel.FlawFixTools.FlawFixToolBase>)null, nameof(FlawFixTools));
+      Set((List<FlawFixToolBase>)null, nameof(FlawFixTools));
       ActiveFlawFixTool = null;
       LastUsedFlawFixTool = null;
       FlawFixToolBrushSize = DefaultBrushSize;

@@ -20,11 +20,11 @@ namespace RestorePhotoLibrary.ViewModel
     protected SelectionBase(BitmapSource targetBitmap)
     {
       UpdateBitmapSize(targetBitmap);
-      double offset = Math.Round(Math.Min((double)targetBitmap.PixelWidth * 0.05, (double)targetBitmap.PixelHeight * 0.05));
+      double offset = Math.Round(Math.Min(targetBitmap.PixelWidth * 0.05, targetBitmap.PixelHeight * 0.05));
       Set(offset, "Left");
       Set(offset, "Top");
-      Set((double)targetBitmap.PixelWidth - offset * 2, "Width");
-      Set((double)targetBitmap.PixelHeight - offset * 2, "Height");
+      Set(targetBitmap.PixelWidth - offset * 2, "Width");
+      Set(targetBitmap.PixelHeight - offset * 2, "Height");
     }
 
     #region Public properties
