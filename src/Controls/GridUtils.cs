@@ -26,7 +26,6 @@ namespace RestorePhotoLibrary.Controls
         private static void RowDefinitionsChanged(DependencyObject d, DependencyPropertyChangedEventArgs ev)
         {
             Grid g = (Grid)d;
-            RowDefinitionCollection oldValue = ev.OldValue as RowDefinitionCollection;
             RowDefinitionCollection newValue = ev.NewValue as RowDefinitionCollection;
             g.RowDefinitions.Clear();
             if (newValue != null)
@@ -44,7 +43,6 @@ namespace RestorePhotoLibrary.Controls
         private static void OnColumnDefinitionsChanged(DependencyObject d, DependencyPropertyChangedEventArgs ev)
         {
             Grid g = (Grid)d;
-            ColumnDefinitionCollection oldValue = ev.OldValue as ColumnDefinitionCollection;
             ColumnDefinitionCollection newValue = ev.NewValue as ColumnDefinitionCollection;
             g.ColumnDefinitions.Clear();
             if (newValue != null)

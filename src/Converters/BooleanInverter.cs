@@ -8,14 +8,14 @@ namespace RestorePhotoLibrary.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (value == null || value as System.Nullable<Boolean> == null) return false;
-            return !((Boolean)value);
+            if (!(value is bool)) return false;
+            return !(bool)value;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (value == null || value as System.Nullable<Boolean> == null) return false;
-            return !((Boolean)value);
+            if (!(value is bool)) return false;
+            return !(bool)value;
         }
     }
 }
