@@ -37,13 +37,13 @@ namespace RestorePhotoLibrary.ViewModel
         private static readonly double kMiddleDarkAmount = 0;
         private static readonly double kMiddleDarkSaturation = 1;
 
-        private static double kHighBrightness => ScalingConverter.ScaleSliderValue<BrightnessConverter>(kHighDarkBrightnessSliderValue);
-        private static double kHighContrast => ScalingConverter.ScaleSliderValue<ContrastConverter>(kHighDarkContrastSliderValue);
-        private static readonly double kHighAmount = 0;
-        private static readonly double kHighSaturation = 1;
+        private static double kHighDarkBrightness => ScalingConverter.ScaleSliderValue<BrightnessConverter>(kHighDarkBrightnessSliderValue);
+        private static double kHighDarkContrast => ScalingConverter.ScaleSliderValue<ContrastConverter>(kHighDarkContrastSliderValue);
+        private static readonly double kHighDarkAmount = 0;
+        private static readonly double kHighDarkSaturation = 1;
 
         #endregion
-        #region Build-in ranges and visible slider bounds
+        #region Built-in ranges and visible slider bounds
         public static readonly Tuple<double, double, double> kBrightnessRange = new Tuple<double, double, double>(-0.6, 0, 0.45);
     public static readonly Tuple<double, double, double> kContrastRange = new Tuple<double, double, double>(0.2, 1, 3);
     public static readonly Tuple<double, double, double> kSharpnessRange = new Tuple<double, double, double>(-1.7, 0, 0.7);
@@ -253,10 +253,10 @@ namespace RestorePhotoLibrary.ViewModel
 
     private void HighDelta()
     {
-      ApplyDelta(kHighBrightness - kDefaultBrightness,
-                 kHighContrast - kDefaultContrast,
-                 kHighAmount - kDefaultAmount,
-                 kHighSaturation - kDefaultSaturation);
+      ApplyDelta(kHighDarkBrightness - kDefaultBrightness,
+                 kHighDarkContrast - kDefaultContrast,
+                 kHighDarkAmount - kDefaultAmount,
+                 kHighDarkSaturation - kDefaultSaturation);
     }
 
     public void ResetDefault()
