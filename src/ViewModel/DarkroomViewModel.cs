@@ -576,10 +576,6 @@ namespace RestorePhotoLibrary.ViewModel
           _parent.ApplyChanges(_media, RenderImage());
         }
       }
-      catch (OutOfMemoryException x)
-      {
-        MessageBox.Show(x.Message);
-      }
       catch (Exception x)
       {
         MessageBox.Show(x.Message);
